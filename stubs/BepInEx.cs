@@ -172,20 +172,27 @@ namespace BepInEx.Configuration
         public void Reload()
         {
             orphans.Clear();
-            if (!File.Exists(ConfigFilePath)) return;
+            foreach (var (_, definition, value) in Read(ConfigFilePath))
+            {
+                if (definition == null) continue;
+                if (entries.TryGetValue(definition, out var entry)) entry.SetSerializedValue(value);
+                else orphans[definition] = value;
+            }
+        }
+
+        /// <summary>Each line of a .cfg file, with the entry it holds and its value (null on headers,
+        /// descriptions and blank lines).</summary>
+        internal static IEnumerable<(string line, ConfigDefinition definition, string value)> Read(string path)
+        {
+            if (!File.Exists(path)) yield break;
             var section = "";
-            foreach (var raw in File.ReadAllLines(ConfigFilePath))
+            foreach (var raw in File.ReadAllLines(path))
             {
                 var line = raw.Trim();
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (line.Length > 0 && !line.StartsWith("#") && line.Contains("="))
-                {
-                    var at = line.IndexOf('=');
-                    var definition = new ConfigDefinition(section, line.Substring(0, at).Trim());
-                    var value = line.Substring(at + 1).Trim();
-                    if (entries.TryGetValue(definition, out var entry)) entry.SetSerializedValue(value);
-                    else orphans[definition] = value;
-                }
+                var at = line.StartsWith("#") ? -1 : line.IndexOf('=');
+                yield return at < 0 ? (raw, null, null)
+                    : (raw, new ConfigDefinition(section, line.Substring(0, at).Trim()), line.Substring(at + 1).Trim());
             }
         }
 

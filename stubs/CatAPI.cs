@@ -37,9 +37,9 @@ namespace CatAPI
         /// then the current version is recorded.</summary>
         public static void ApplyConfigSchema(ConfigFile config, int version, ConfigSchemaOptions options)
         {
-            var stored = Entries(config).FirstOrDefault(e => e.Key.Section == SchemaSection && e.Key.Key == "Version");
-            int.TryParse(stored.Value, out var storedVersion);
-            if (storedVersion < options.WipeIfBelow && File.Exists(config.ConfigFilePath))
+            var key = new ConfigDefinition(SchemaSection, "Version");
+            int.TryParse(ConfigFile.Read(config.ConfigFilePath).FirstOrDefault(l => key.Equals(l.definition)).value, out var stored);
+            if (stored < options.WipeIfBelow && File.Exists(config.ConfigFilePath))
             {
                 File.WriteAllText(config.ConfigFilePath, "");
                 config.Reload();
@@ -52,39 +52,23 @@ namespace CatAPI
         {
             var lines = new List<string>();
             var pending = new List<string>();
-            var section = "";
-            foreach (var raw in File.ReadAllLines(config.ConfigFilePath))
+            foreach (var (line, definition, _) in ConfigFile.Read(config.ConfigFilePath))
             {
-                var line = raw.Trim();
-                if (line.StartsWith("#")) { pending.Add(raw); continue; }
-                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (line.Contains("=") && !keep.Contains(new ConfigDefinition(section, line.Substring(0, line.IndexOf('=')).Trim())))
+                if (line.Trim().StartsWith("#"))
                 {
-                    pending.Clear();
+                    pending.Add(line);
                     continue;
                 }
-                lines.AddRange(pending);
+                if (definition == null || keep.Contains(definition))
+                {
+                    lines.AddRange(pending);
+                    lines.Add(line);
+                }
                 pending.Clear();
-                lines.Add(raw);
             }
             File.WriteAllLines(config.ConfigFilePath, lines);
             config.Reload();
             config.Save();
-        }
-
-        private static IEnumerable<KeyValuePair<ConfigDefinition, string>> Entries(ConfigFile config)
-        {
-            if (!File.Exists(config.ConfigFilePath)) yield break;
-            var section = "";
-            foreach (var raw in File.ReadAllLines(config.ConfigFilePath))
-            {
-                var line = raw.Trim();
-                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (!line.StartsWith("#") && line.Contains("="))
-                    yield return new KeyValuePair<ConfigDefinition, string>(
-                        new ConfigDefinition(section, line.Substring(0, line.IndexOf('=')).Trim()),
-                        line.Substring(line.IndexOf('=') + 1).Trim());
-            }
         }
     }
 }

@@ -22,7 +22,7 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
-            var go = obj as GameObject ?? ((Component)obj).gameObject;
+            var go = (GameObject)obj;
             go.transform.SetParent(null, false);
             go.Forget();
         }
@@ -272,7 +272,7 @@ namespace UnityEngine
         public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
     }
 
-    public enum TextAnchor { MiddleCenter, MiddleLeft, UpperLeft }
+    public enum TextAnchor { MiddleCenter }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
 
