@@ -10,7 +10,7 @@ using UnityEngine.UI;
 
 public enum ELogisticStorage { None, Supply, Demand }
 
-public enum IODir { None, Input, Output }
+public enum IODir { None, Input }
 
 public struct StationStore
 {

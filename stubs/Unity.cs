@@ -239,7 +239,7 @@ namespace UnityEngine
         public static T GetBuiltinResource<T>(string path) where T : Object, new() { return new T { name = path }; }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
 
     public class Camera : Behaviour { }
 
@@ -274,7 +274,7 @@ namespace UnityEngine
 
     public enum TextAnchor { MiddleCenter }
     public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum VerticalWrapMode { Overflow }
 
     /// <summary>The host's frame: Update on every active MonoBehaviour, then the coroutines.</summary>
     public static class Frames
@@ -338,7 +338,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced }
+        public enum Type { Simple }
         public Sprite sprite;
         public Type type;
     }
