@@ -166,18 +166,19 @@ namespace StationAssistant
 
         internal static void Resize(StationComponent station, int count)
         {
-            // The prefix is kept. New slots and new priority locks start as default structs.
-            var store = new StationStore[count];
-            Array.Copy(station.storage, store, Math.Min(station.storage.Length, count));
-
-            var locks = new StationPriorityLock[count];
-            if (station.priorityLocks != null)
-                Array.Copy(station.priorityLocks, locks, Math.Min(station.priorityLocks.Length, count));
-
-            // Both arrays are swapped under a lock on the old storage array, the same object the
-            // logic patches lock on. Locks are assigned before storage.
+            // Both arrays are copied and swapped under a lock on the old storage array, the same
+            // object the logic patches lock on, so no change made meanwhile is lost.
             lock (station.storage)
             {
+                // The prefix is kept. New slots and new priority locks start as default structs.
+                var store = new StationStore[count];
+                Array.Copy(station.storage, store, Math.Min(station.storage.Length, count));
+
+                var locks = new StationPriorityLock[count];
+                if (station.priorityLocks != null)
+                    Array.Copy(station.priorityLocks, locks, Math.Min(station.priorityLocks.Length, count));
+
+                // Locks are assigned before storage.
                 station.priorityLocks = locks;
                 station.storage = store;
             }

@@ -1,3 +1,4 @@
+using System.Threading;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using UnityEngine.UI;
@@ -78,6 +79,27 @@ namespace StationAssistant.Tests
             Localization.isZHCN = true;
             Frames.Step();
             Assert.Equal("槽位数目 : 1", Label(window).text);
+            Object.Destroy(window.gameObject);
+        }
+
+        [Fact]
+        public void SlotCountKeepsWhatLogisticsAddWhileTheResizeWaits()
+        {
+            var factory = NewGame();
+            var station = Build(factory, 2);
+            station.storage[0].itemId = 1001;
+            var window = Open(factory, station);
+            var resize = new Thread(() => Confirm(window, "12", "ok"));
+            lock (station.storage)
+            {
+                resize.Start();
+                Assert.True(SpinWait.SpinUntil(() => resize.ThreadState == ThreadState.WaitSleepJoin, 5000));
+                station.InputItem(1001, 0, 7, 0);
+            }
+
+            resize.Join();
+            Assert.Equal(12, station.storage.Length);
+            Assert.Equal(7, station.storage[0].count);
             Object.Destroy(window.gameObject);
         }
 
