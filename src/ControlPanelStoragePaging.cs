@@ -73,14 +73,13 @@ namespace StationAssistant
                 return;
             }
             int total = CountOf(__1);
-            int pageSize = ControlPageSize;
-            if (total <= pageSize)
+            if (total <= ControlPageSize)
             {
                 return;
             }
             // The row index is shifted to its absolute slot. For example, page 1 with row 2 gives
             // 5+2=7. If the result would pass total, the original index stays.
-            int start = Pages.Start(StateOf(__1).Page, total, pageSize);
+            int start = Pages.Start(StateOf(__1).Page, total, ControlPageSize);
             int actual = start + __2;
             // The last page can be short. Rows past the end keep their own index so they still
             // point at a real slot.
@@ -122,7 +121,6 @@ namespace StationAssistant
         [Guard("b89aade680ae7db9")]
         public static void OnUpdate_Postfix(UIControlPanelStationInspector __instance)
         {
-            int pageSize = ControlPageSize;
             if (!Settings.ControlScroll || !EnsureFields())
             {
                 Hide();
@@ -145,7 +143,7 @@ namespace StationAssistant
             }
 
             int total = CountOf(station);
-            int pages = Pages.Count(total, pageSize);
+            int pages = Pages.Count(total, ControlPageSize);
             // With a single page nothing is paged and no indicator is shown.
             if (pages <= 1)
             {
@@ -157,7 +155,7 @@ namespace StationAssistant
             lastUis = uis;
 
             // 池子大于每页条数时把多余槽位藏掉。
-            for (int i = pageSize; i < uis.Length; i++)
+            for (int i = ControlPageSize; i < uis.Length; i++)
             {
                 if (uis[i] != null && uis[i].gameObject.activeSelf)
                 {
