@@ -20,7 +20,7 @@ namespace StationAssistant
             }
             // Looked up before the tower check so that an existing button can be hidden when it no
             // longer applies.
-            Transform transform = window.windowTrans.Find(ButtonName);
+            Transform existing = window.windowTrans.Find(ButtonName);
             bool tower = false;
             int slots = 0;
             // Index is checked against the pool so a stale or zero station id never reads outside
@@ -39,19 +39,19 @@ namespace StationAssistant
             // rather than destroyed, and nothing new is built.
             if (!Settings.ManualSlotButton || !tower)
             {
-                if (transform != null)
+                if (existing != null)
                 {
-                    transform.gameObject.SetActive(false);
+                    existing.gameObject.SetActive(false);
                 }
                 return;
             }
             // Reuse path: layout and label are refreshed every call so the count follows the
             // currently opened station.
-            if (transform != null)
+            if (existing != null)
             {
-                transform.gameObject.SetActive(true);
-                ApplyLayout((RectTransform)transform, window);
-                Text label = transform.GetComponentInChildren<Text>();
+                existing.gameObject.SetActive(true);
+                ApplyLayout((RectTransform)existing, window);
+                Text label = existing.GetComponentInChildren<Text>();
                 if (label != null)
                 {
                     label.text = SlotButtonText(slots);
@@ -60,7 +60,7 @@ namespace StationAssistant
                 return;
             }
             UIButton sampleButton = window.stationSettingTabBtn;
-            UnityEngine.UI.Image sampleImage = sampleButton != null ? sampleButton.GetComponent<UnityEngine.UI.Image>() : null;
+            Image sampleImage = sampleButton != null ? sampleButton.GetComponent<Image>() : null;
             Text sampleText = sampleButton != null ? sampleButton.GetComponentInChildren<Text>(true) : null;
             // Font comes from the settings tab text, then the window title; with neither, the
             // label is left with no font.
@@ -69,11 +69,11 @@ namespace StationAssistant
             GameObject buttonObject = new GameObject(ButtonName, new Type[]
             {
                 typeof(RectTransform),
-                typeof(UnityEngine.UI.Image),
-                typeof(UnityEngine.UI.Button)
+                typeof(Image),
+                typeof(Button)
             });
             buttonObject.transform.SetParent(window.windowTrans, false);
-            UnityEngine.UI.Image image = buttonObject.GetComponent<UnityEngine.UI.Image>();
+            Image image = buttonObject.GetComponent<Image>();
             if (sampleImage != null && sampleImage.sprite != null)
             {
                 image.sprite = sampleImage.sprite;
@@ -85,23 +85,22 @@ namespace StationAssistant
                 // Fixed fallback colour, used only when the sample button has no sprite.
                 image.color = new Color(0.16f, 0.28f, 0.38f, 0.9f);
             }
-            // Copied into a local so the click handler keeps this window.
-            UIStationWindow captured = window;
-            buttonObject.GetComponent<UnityEngine.UI.Button>().onClick.AddListener(() => Open(captured) );
-            GameObject gameObject = new GameObject("t", new Type[]
+            // The click handler keeps this window.
+            buttonObject.GetComponent<Button>().onClick.AddListener(() => Open(window));
+            GameObject labelObject = new GameObject("t", new Type[]
             {
                 typeof(RectTransform),
                 typeof(Text)
             });
-            gameObject.transform.SetParent(buttonObject.transform, false);
+            labelObject.transform.SetParent(buttonObject.transform, false);
             // Anchors and offsets fill the whole button, so the label is centred over its full
             // area.
-            RectTransform rect = (RectTransform)gameObject.transform;
+            RectTransform rect = (RectTransform)labelObject.transform;
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;
             rect.offsetMin = Vector2.zero;
             rect.offsetMax = Vector2.zero;
-            Text text = gameObject.GetComponent<Text>();
+            Text text = labelObject.GetComponent<Text>();
             text.font = font;
             text.fontSize = sampleText != null ? sampleText.fontSize : 13;
             text.alignment = TextAnchor.MiddleCenter;
@@ -119,15 +118,15 @@ namespace StationAssistant
             // yet, and the defaults 132 by 26 are used.
             RectTransform sample = window.stationSettingTabBtn != null
                 ? window.stationSettingTabBtn.transform as RectTransform : null;
-            float W = sample != null && sample.rect.width > 1f ? sample.rect.width : 132f;
-            float H = sample != null && sample.rect.height > 1f ? sample.rect.height : 26f;
+            float width = sample != null && sample.rect.width > 1f ? sample.rect.width : 132f;
+            float height = sample != null && sample.rect.height > 1f ? sample.rect.height : 26f;
             rt.anchorMin = new Vector2(1f, 1f);
             rt.anchorMax = new Vector2(1f, 1f);
             rt.pivot = new Vector2(1f, 1f);
             // Height is 1.3 times the sample. With the default 26 this gives 33.8, placed 16 in
             // from the right and 44 down from the top edge.
-            rt.sizeDelta = new Vector2(W, H * 1.3f);
-            rt.anchoredPosition = new Vector2(-16f, -(H + 18f));
+            rt.sizeDelta = new Vector2(width, height * 1.3f);
+            rt.anchoredPosition = new Vector2(-16f, -(height + 18f));
         }
 
         private static string SlotButtonText(int count)
