@@ -79,9 +79,9 @@ namespace StationAssistant
 
             if (station.planetId > 0)
             {
-                var plan = data.galaxy?.PlanetById(station.planetId);
-                var by = plan?.factory;
-                if (by != null) return by;
+                var planet = data.galaxy?.PlanetById(station.planetId);
+                var factory = planet?.factory;
+                if (factory != null) return factory;
             }
 
             var local = data.localPlanet?.factory;
