@@ -39,29 +39,29 @@ namespace StationAssistant
         public static void UpdateNeeds_Postfix(StationComponent __instance)
         {
             var store = __instance.storage;
-            var slot = store.Length;
+            var slotCount = store.Length;
             // Storage of 5 or fewer slots is left to vanilla. With 6 slots, needs still becomes
             // length 7 so that the warper entry comes last.
-            if (slot <= 5) return;
+            if (slotCount <= 5) return;
 
             lock (store)
             {
                 var needs = __instance.needs;
-                // The existing array is reused only if its length is exactly slot + 1.
-                if (needs == null || needs.Length != slot + 1)
-                    needs = new int[slot + 1];
+                // The existing array is reused only if its length is exactly slotCount + 1.
+                if (needs == null || needs.Length != slotCount + 1)
+                    needs = new int[slotCount + 1];
 
-                var nonEmptySpace = false;
+                var hasVanilla = false;
                 var hasExtra = false;
 
                 // A slot needs its item while count is below max. A full or empty-item slot writes
                 // 0.
-                for (var i = 0; i < slot; i++)
+                for (var i = 0; i < slotCount; i++)
                     needs[i] = store[i].count < store[i].max ? store[i].itemId : 0;
 
                 // The last entry holds the warper need, and only for stellar towers below the
                 // warper maximum.
-                needs[slot] = __instance.isStellar && __instance.warperCount < __instance.warperMaxCount
+                needs[slotCount] = __instance.isStellar && __instance.warperCount < __instance.warperMaxCount
                     ? WarperItemId
                     : 0;
 
@@ -69,14 +69,14 @@ namespace StationAssistant
                 {
                     if (needs[i] == 0) continue;
                     if (i < VanillaNeedsLength)
-                        nonEmptySpace = true;
+                        hasVanilla = true;
                     else
                         hasExtra = true;
                 }
 
                 // When only entries at index 6 or above are nonzero, needs[0] is set to -1, which
                 // matches no item id, so the first six entries are not all zero.
-                if (!nonEmptySpace && hasExtra)
+                if (!hasVanilla && hasExtra)
                     needs[0] = -1;
 
                 __instance.needs = needs;
