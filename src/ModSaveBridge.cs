@@ -36,15 +36,15 @@ namespace StationAssistant
         public static void Export(BinaryWriter writer)
         {
             writer.Write(BlobVersion);
-            int num = 0;
+            int records = 0;
             for (int i = 0; i < held.Count; i++)
             {
                 if (held[i].Tail != null && held[i].Tail.Length > 0)
                 {
-                    num++;
+                    records++;
                 }
             }
-            writer.Write(num);
+            writer.Write(records);
             for (int i = 0; i < held.Count; i++)
             {
                 Held h = held[i];
